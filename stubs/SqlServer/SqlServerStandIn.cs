@@ -47,7 +47,7 @@ namespace Stubs.SqlServer
         /// <summary>
         /// Listens on 127.0.0.1 and serves every connection, each until its client closes it.
         /// </summary>
-        public static TcpListener Start(string dataFile, int port)
+        public static void Start(string dataFile, int port)
         {
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
@@ -59,7 +59,6 @@ namespace Stubs.SqlServer
                     _ = Task.Run(() => Serve(client, dataFile));
                 }
             });
-            return listener;
         }
 
         private static void Serve(TcpClient client, string dataFile)
