@@ -17,9 +17,9 @@ namespace BizTalkFlow.Render
         /// Builds the diagram through Render, then copies it into an XmlDocument through a reader
         /// so callers that need the DOM API receive it.
         /// </summary>
-        public XmlDocument RenderAsXmlDocument(string templateFielname, ArtefactModel artefactsLinks, bool createApplications, bool createFlows, bool includeFlowInstances)
+        public XmlDocument RenderAsXmlDocument(string templateFilename, ArtefactModel artefactsLinks, bool createApplications, bool createFlows, bool includeFlowInstances)
         {
-            XDocument xDocument = Render(templateFielname, artefactsLinks, createApplications, createFlows, includeFlowInstances);
+            XDocument xDocument = Render(templateFilename, artefactsLinks, createApplications, createFlows, includeFlowInstances);
             XmlDocument xmlDoc = new XmlDocument();
             using (var xmlReader = xDocument.CreateReader())
             {
