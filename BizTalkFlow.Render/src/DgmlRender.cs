@@ -44,10 +44,10 @@ namespace BizTalkFlow.Render
             createArtefactLinks(portsLinksModel.Links, ns, links);
 
             if (createFlows)
-                createFlowContenaires(portsLinksModel.Links, ns, nodes, links);
+                createFlowContainers(portsLinksModel.Links, ns, nodes, links);
 
             if (createApplications)
-                createApplicationContenaires(portsLinksModel.Artefacts, ns, nodes, links);
+                createApplicationContainers(portsLinksModel.Artefacts, ns, nodes, links);
 
             // Every From and To component of an instance link must already exist as an artefact
             // node. Otherwise the lookup returns null and the Group access throws.
@@ -155,7 +155,7 @@ namespace BizTalkFlow.Render
             return fromInstance;
         }
 
-        private void createFlowContenaires(List<ArtefactLink> artefactLinks, XNamespace ns, XElement nodes, XElement links)
+        private void createFlowContainers(List<ArtefactLink> artefactLinks, XNamespace ns, XElement nodes, XElement links)
         {
             //Collapsed  
             var templates = artefactLinks.Select(a => a.FowTemplate).Distinct();
@@ -184,7 +184,7 @@ namespace BizTalkFlow.Render
             }
         }
 
-        private void createApplicationContenaires(List<Artefact> artefacts, XNamespace ns, XElement nodes, XElement links)
+        private void createApplicationContainers(List<Artefact> artefacts, XNamespace ns, XElement nodes, XElement links)
         {                   
             // Collapsed Applications
             var applications = artefacts.Select(a => new { ApplicationId = a.ApplicationId, ApplicationName = a.ApplicationName }).Distinct();
